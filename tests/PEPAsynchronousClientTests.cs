@@ -1,0 +1,129 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using Microsoft.Win32;
+using Sage.PEP.Client;
+using Xunit;
+
+// the tests share the registry and the count of active messages
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PEPAsynchCommon.Tests
+{
+    public class PEPAsynchronousClientTests
+    {
+        private const string PEP_SUBKEY = @"SOFTWARE\Sage\PEP";
+
+        private readonly PEPAsynchronousClient _client = new PEPAsynchronousClient();
+
+        // runs send and returns the PEPResult that its completion delegate got
+        private static PEPResult Send(Action<RunWorkerCompletedEventHandler> send)
+        {
+            PEPResult result = null;
+            using (ManualResetEvent completed = new ManualResetEvent(false))
+            {
+                send((sender, e) => { result = (PEPResult)e.Result; completed.Set(); });
+                Assert.True(completed.WaitOne(10000));
+            }
+            return result;
+        }
+
+        private static XElement ReadPreview(PEPResult result)
+        {
+            Assert.Equal(UploadResponse.SuccessfulUpload, result.Result);
+            XElement message = XElement.Load(result.PreviewPath);
+            File.Delete(result.PreviewPath);
+            return message;
+        }
+
+        private static string[] Fields(XElement message, string name)
+        {
+            return message.Elements(name).Select(field => field.Attribute("Key").Value + "=" + field.Attribute("Value").Value).ToArray();
+        }
+
+        private static void SetPEPValue(string name)
+        {
+            using (RegistryKey pepSubKey = Registry.LocalMachine.CreateSubKey(PEP_SUBKEY))
+                pepSubKey.SetValue(name, "1");
+        }
+
+        private static void RemovePEPValue(string name)
+        {
+            using (RegistryKey pepSubKey = Registry.LocalMachine.OpenSubKey(PEP_SUBKEY, true))
+                pepSubKey.DeleteValue(name, false);
+            // the keys that SetPEPValue may have created go too, when nothing else is in them
+            foreach (string subKey in new[] { PEP_SUBKEY, @"SOFTWARE\Sage" })
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey))
+                    if (key.ValueCount == 0 && key.SubKeyCount == 0)
+                        Registry.LocalMachine.DeleteSubKey(subKey);
+        }
+
+        [Fact]
+        public void PreviewWritesTheMessageToATempFile()
+        {
+            XElement message = ReadPreview(Send(completed => _client.SendPEPCommand(new TestPlugin(), true, completed)));
+
+            Assert.Equal("TestApp", (string)message.Attribute("ApplicationID"));
+            Assert.Equal("TestCommand", (string)message.Attribute("Tag1"));
+            Assert.Equal("42", (string)message.Element("Product").Attribute("AtlasID"));
+            Assert.Equal("Customer", (string)message.Element("Product").Attribute("CustomerID"));
+            Assert.Equal("Payment", (string)message.Element("TransactionCount").Attribute("Type"));
+            Assert.Equal("3", (string)message.Element("TransactionCount").Attribute("Count"));
+        }
+
+        [Fact]
+        public void SendWithDataPairsTheArraysUpToTheShorter()
+        {
+            XElement message = ReadPreview(Send(completed => _client.SendPEPCommandWithData("Tag2Value",
+                new[] { "Edition", "NoValue", "Unpaired" }, new[] { "Pro", "" },
+                new[] { "Screen", "" }, new[] { "Main", "NoKey", "Unpaired" }, new TestPlugin(), true, completed)));
+
+            Assert.Equal("Tag2Value", (string)message.Attribute("Tag2"));
+            Assert.Equal(new[] { "Edition=Pro" }, Fields(message, "CustomEnvironmentField"));
+            Assert.Equal(new[] { "Screen=Main" }, Fields(message, "ApplicationDataField"));
+
+            message = ReadPreview(Send(completed => _client.SendPEPCommandWithData("Tag2Value",
+                new string[0], new[] { "Pro" }, new[] { "Screen" }, new string[0], new TestPlugin(), true, completed)));
+
+            Assert.Empty(message.Elements("CustomEnvironmentField"));
+            Assert.Empty(message.Elements("ApplicationDataField"));
+        }
+
+        [Fact]
+        public void RulesStopTheMessage()
+        {
+            TestPlugin declining = new TestPlugin { Supplement = false };
+            Assert.Null(Send(completed => _client.SendPEPCommand(declining, false, completed)));
+            Assert.True(declining.Supplemented);
+            Assert.Null(declining.UploadStatus);
+
+            SetPEPValue("Stopped");
+            try
+            {
+                TestPlugin plugin = new TestPlugin();
+                Assert.Null(Send(completed => _client.SendPEPCommand(plugin, false, completed)));
+                Assert.Null(plugin.UploadStatus);
+            }
+            finally
+            {
+                RemovePEPValue("Stopped");
+            }
+
+            SetPEPValue("GlobalDisable");
+            try
+            {
+                TestPlugin plugin = new TestPlugin();
+                _client.SendPEPCommand(plugin, false, null);
+                Assert.True(_client.WaitForPEPMessagesToComplete(0));
+                Assert.False(plugin.Supplemented);
+            }
+            finally
+            {
+                RemovePEPValue("GlobalDisable");
+            }
+        }
+    }
+}
