@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using Microsoft.Win32;
+using PEPWebService;
 using Sage.PEP.Client;
 using Xunit;
 
@@ -17,7 +18,15 @@ namespace PEPAsynchCommon.Tests
     {
         private const string PEP_SUBKEY = @"SOFTWARE\Sage\PEP";
 
+        // the web service stand-in, started once, before the first test
+        private static readonly WebService Service;
+
         private readonly PEPAsynchronousClient _client = new PEPAsynchronousClient();
+
+        static PEPAsynchronousClientTests()
+        {
+            Service = new WebService(TestPlugin.URL, "DeniedApp");
+        }
 
         // runs send and returns the PEPResult that its completion delegate got
         private static PEPResult Send(Action<RunWorkerCompletedEventHandler> send)
@@ -111,14 +120,39 @@ namespace PEPAsynchCommon.Tests
             {
                 RemovePEPValue("Stopped");
             }
+        }
 
-            SetPEPValue("GlobalDisable");
+        [Fact]
+        public void UploadSendsTheMessageToTheWebService()
+        {
+            TestPlugin plugin = new TestPlugin();
+            PEPResult result = Send(completed => _client.SendPEPCommand(plugin, false, completed));
+
+            Assert.Equal(UploadResponse.SuccessfulUpload, result.Result);
+            Assert.Equal(string.Empty, result.PreviewPath);
+            Assert.Equal("SuccessfulUpload", plugin.UploadStatus);
+            XElement message = Service.Messages.Last();
+            Assert.Equal("TestApp", (string)message.Attribute("ApplicationID"));
+            Assert.Equal("TestCommand", (string)message.Attribute("Tag1"));
+            Assert.Equal("42", (string)message.Element("Product").Attribute("AtlasID"));
+        }
+
+        // GlobalDisable, set here by the refusal, is the rule that stops the later send
+        [Fact]
+        public void RefusedUploadDisablesPEPGlobally()
+        {
+            TestPlugin plugin = new TestPlugin { AppID = "DeniedApp" };
             try
             {
-                TestPlugin plugin = new TestPlugin();
-                _client.SendPEPCommand(plugin, false, null);
+                Assert.Equal(UploadResponse.AccessDenied, Send(completed => _client.SendPEPCommand(plugin, false, completed)).Result);
+                Assert.Null(plugin.UploadStatus);
+                using (RegistryKey pepSubKey = Registry.LocalMachine.OpenSubKey(PEP_SUBKEY))
+                    Assert.Equal("1", pepSubKey.GetValue("GlobalDisable"));
+
+                TestPlugin later = new TestPlugin();
+                _client.SendPEPCommand(later, false, null);
                 Assert.True(_client.WaitForPEPMessagesToComplete(0));
-                Assert.False(plugin.Supplemented);
+                Assert.False(later.Supplemented);
             }
             finally
             {
