@@ -137,6 +137,17 @@ namespace PEPAsynchCommon.Tests
             Assert.Equal("42", (string)message.Element("Product").Attribute("AtlasID"));
         }
 
+        [Fact]
+        public void WaitReturnsOnceTheQueuedMessagesAreDone()
+        {
+            TestPlugin plugin = new TestPlugin { SupplementDelay = 1000 };
+            _client.SendPEPCommand(plugin, false, null);
+
+            Assert.False(_client.WaitForPEPMessagesToComplete(0));
+            Assert.True(_client.WaitForPEPMessagesToComplete(5000));
+            Assert.Equal("SuccessfulUpload", plugin.UploadStatus);
+        }
+
         // GlobalDisable, set here by the refusal, is the rule that stops the later send
         [Fact]
         public void RefusedUploadDisablesPEPGlobally()

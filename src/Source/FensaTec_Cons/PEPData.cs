@@ -61,6 +61,7 @@ namespace PEPAsynchCommon
             public PEPData message;
             public IPEPAsynchronousPluginInterface pepMessageHandler;
             public bool previewOnly;
+            public IDisposable tracker;
         }
 
         private static bool GetPEPRegistryDisable()
@@ -185,7 +186,7 @@ namespace PEPAsynchCommon
 
         private static void SendPEPMessage(DoWorkEventArgs e, IPEPAsynchronousPluginInterface pepMessageHandler, bool previewOnly)
         {
-            using (new ActiveMessageTracker())
+            using (((PEPMessageData)e.Argument).tracker)
             {
                 PEPData pepMessageData = ((PEPMessageData)e.Argument).message;
                 const string pepMutexName = PEP_MUTEX_ID;
@@ -268,7 +269,8 @@ namespace PEPAsynchCommon
                 {
                     backgroundWorker.RunWorkerCompleted += workCompletedDelegate;
                 }
-                PEPMessageData messageData = new PEPMessageData { message = pepMessageData, pepMessageHandler = pepMessageHandler, previewOnly = previewOnly };
+                PEPMessageData messageData = new PEPMessageData { message = pepMessageData, pepMessageHandler = pepMessageHandler, previewOnly = previewOnly,
+                    tracker = new ActiveMessageTracker() };
                 backgroundWorker.RunWorkerAsync(messageData);
             
             }
