@@ -53,17 +53,11 @@ namespace PEPAsynchCommon.Tests
             return message.Elements(name).Select(field => field.Attribute("Key").Value + "=" + field.Attribute("Value").Value).ToArray();
         }
 
-        private static void SetPEPValue(string name)
-        {
-            using (RegistryKey pepSubKey = Registry.LocalMachine.CreateSubKey(PEP_SUBKEY))
-                pepSubKey.SetValue(name, "1");
-        }
-
         private static void RemovePEPValue(string name)
         {
             using (RegistryKey pepSubKey = Registry.LocalMachine.OpenSubKey(PEP_SUBKEY, true))
                 pepSubKey.DeleteValue(name, false);
-            // the keys that SetPEPValue may have created go too, when nothing else is in them
+            // the keys that a test may have created go too, when nothing else is in them
             foreach (string subKey in new[] { PEP_SUBKEY, @"SOFTWARE\Sage" })
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKey))
                     if (key.ValueCount == 0 && key.SubKeyCount == 0)
@@ -109,7 +103,8 @@ namespace PEPAsynchCommon.Tests
             Assert.True(declining.Supplemented);
             Assert.Null(declining.UploadStatus);
 
-            SetPEPValue("Stopped");
+            using (RegistryKey pepSubKey = Registry.LocalMachine.CreateSubKey(PEP_SUBKEY))
+                pepSubKey.SetValue("Stopped", "1");
             try
             {
                 TestPlugin plugin = new TestPlugin();
