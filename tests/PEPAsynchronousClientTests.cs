@@ -48,6 +48,17 @@ namespace PEPAsynchCommon.Tests
             return message;
         }
 
+        // the plug-in's CommandID as Tag1, and the data that its SupplementData set
+        private static void AssertHoldsThePluginData(XElement message)
+        {
+            Assert.Equal("TestApp", (string)message.Attribute("ApplicationID"));
+            Assert.Equal("TestCommand", (string)message.Attribute("Tag1"));
+            Assert.Equal("42", (string)message.Element("Product").Attribute("AtlasID"));
+            Assert.Equal("Customer", (string)message.Element("Product").Attribute("CustomerID"));
+            Assert.Equal("Payment", (string)message.Element("TransactionCount").Attribute("Type"));
+            Assert.Equal("3", (string)message.Element("TransactionCount").Attribute("Count"));
+        }
+
         private static string[] Fields(XElement message, string name)
         {
             return message.Elements(name).Select(field => field.Attribute("Key").Value + "=" + field.Attribute("Value").Value).ToArray();
@@ -67,14 +78,7 @@ namespace PEPAsynchCommon.Tests
         [Fact]
         public void PreviewWritesTheMessageToATempFile()
         {
-            XElement message = ReadPreview(Send(completed => _client.SendPEPCommand(new TestPlugin(), true, completed)));
-
-            Assert.Equal("TestApp", (string)message.Attribute("ApplicationID"));
-            Assert.Equal("TestCommand", (string)message.Attribute("Tag1"));
-            Assert.Equal("42", (string)message.Element("Product").Attribute("AtlasID"));
-            Assert.Equal("Customer", (string)message.Element("Product").Attribute("CustomerID"));
-            Assert.Equal("Payment", (string)message.Element("TransactionCount").Attribute("Type"));
-            Assert.Equal("3", (string)message.Element("TransactionCount").Attribute("Count"));
+            AssertHoldsThePluginData(ReadPreview(Send(completed => _client.SendPEPCommand(new TestPlugin(), true, completed))));
         }
 
         [Fact]
@@ -126,10 +130,7 @@ namespace PEPAsynchCommon.Tests
             Assert.Equal(UploadResponse.SuccessfulUpload, result.Result);
             Assert.Equal(string.Empty, result.PreviewPath);
             Assert.Equal("SuccessfulUpload", plugin.UploadStatus);
-            XElement message = Service.Messages.Last();
-            Assert.Equal("TestApp", (string)message.Attribute("ApplicationID"));
-            Assert.Equal("TestCommand", (string)message.Attribute("Tag1"));
-            Assert.Equal("42", (string)message.Element("Product").Attribute("AtlasID"));
+            AssertHoldsThePluginData(Service.Messages.Last());
         }
 
         [Fact]
