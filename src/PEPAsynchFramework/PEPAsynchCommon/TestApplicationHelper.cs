@@ -51,7 +51,7 @@ namespace PEPAsynchCommon
                         // run through each of the types
                         foreach (Type type in types)
                         {
-                            // if this is an interface domesticated type
+                            // if this type implements the plugin interface
                             if (type.GetInterface("IPEPAsynchronousPluginInterface") != null)
                             {
                                 // create an instance of this type to discover it's interfaces
@@ -60,9 +60,9 @@ namespace PEPAsynchCommon
                                 // get the type of the instance (should be itself, but I am paranoid)
                                 Type realType = instance.GetType();
                                 // get the list of attributes
-                                System.ComponentModel.AttributeCollection converterCollection = System.ComponentModel.TypeDescriptor.GetAttributes(realType);
+                                System.ComponentModel.AttributeCollection attributeCollection = System.ComponentModel.TypeDescriptor.GetAttributes(realType);
                                 // sanity check
-                                ProgIdAttribute progIdAttribute = (ProgIdAttribute)converterCollection[typeof(ProgIdAttribute)];
+                                ProgIdAttribute progIdAttribute = (ProgIdAttribute)attributeCollection[typeof(ProgIdAttribute)];
                                 string progId = progIdAttribute.Value;
                                 inStringList.Add(progId);
                             }
