@@ -189,9 +189,8 @@ namespace PEPAsynchCommon
             using (((PEPMessageData)e.Argument).tracker)
             {
                 PEPData pepMessageData = ((PEPMessageData)e.Argument).message;
-                const string pepMutexName = PEP_MUTEX_ID;
                 bool wasMutexCreatedNew;
-                Mutex mutex = new Mutex(true, pepMutexName, out wasMutexCreatedNew);
+                Mutex mutex = new Mutex(true, PEP_MUTEX_ID, out wasMutexCreatedNew);
                 // Block until the Mutex is acquired
                 if (!wasMutexCreatedNew)
                     mutex.WaitOne();
